@@ -330,7 +330,7 @@ public partial class MainWindow : Window
     }
 
     // The game's program, in bin when the build put it there.
-    private static string GameExe(string folder)
+    internal static string GameExe(string folder)
     {
         string inBin = Path.Combine(folder, "bin", "harpia.exe");
         return File.Exists(inBin) ? inBin : Path.Combine(folder, "harpia.exe");
@@ -1120,7 +1120,7 @@ public partial class MainWindow : Window
         BackButton.Content = T(UiKey.Back);
         OpenButton.Content = T(UiKey.OpenFolder);
         PlayText.Text = T(UiKey.Play);
-        ShowLog.Content = T(ShowLog.IsChecked == true ? UiKey.HideLog : UiKey.ShowLog);
+        ShowLog.Content = T(ShowLog.IsChecked == true ? UiKey.HideDetails : UiKey.ShowDetails);
     }
 
     // ---- Building or downloading an update ------------------------------
@@ -1141,7 +1141,7 @@ public partial class MainWindow : Window
                 SaveSettings();
                 BuildButton.IsEnabled = false;
                 BuildButton.Content = Ui.L("Getting the new builder…");
-                try { await Updater.RunLatestSetup(this); }
+                try { await Updater.RunLatestSetup(this, []); }
                 catch (Exception ex)
                 {
                     MessageBox.Show(this, ex.Message + Ui.L(" You can also download HarpiaBuilder.exe from the releases page."), "Harpia");
@@ -1403,7 +1403,7 @@ public partial class MainWindow : Window
         bool show = ShowLog.IsChecked == true;
         Log.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         StepCard.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
-        ShowLog.Content = T(show ? UiKey.HideLog : UiKey.ShowLog);
+        ShowLog.Content = T(show ? UiKey.HideDetails : UiKey.ShowDetails);
         if (show) { Log.Text = log.ToString(); Log.ScrollToEnd(); }
     }
 
@@ -1508,7 +1508,7 @@ public partial class MainWindow : Window
         => new[] { "Visual Studio", "Windows SDK", "Build Tools", "vcvars", "stdio.h", "windows.h" }
             .Any(k => why.Contains(k, StringComparison.OrdinalIgnoreCase));
 
-    private void ShowProblem(string why, bool tools)
+    internal void ShowProblem(string why, bool tools)
     {
         lastFailure = why;
         problemIsTools = tools;

@@ -104,6 +104,62 @@ static partial class Updater
     public static async Task RunLatestSetup(MainWindow w, IEnumerable<string> args)
     {
         var token = w.DownloadToken;
+        string exe = await DownloadLatest(w, SetupAsset, token);
+        string dir = Path.GetDirectoryName(exe)!;
+
+        // Start the setup only once it exists.
+        var start = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = dir };
+        foreach (var argument in args) start.ArgumentList.Add(argument);
+        Process.Start(start);
+        Application.Current.Shutdown();
+    }
+
+    /// <summary>
+    /// Updates a built game: when this builder is not the target, the newest
+    /// builder is downloaded and takes over; else this one's tools rebuild the
+    /// folder from the game files kept in it.
+    /// </summary>
+    public static async void UpdateFolder(MainWindow w, string folder, string? tag, bool fetched)
+    {
+        w.BeginUpdate(folder, tag);
+        var token = w.DownloadToken;
+        try
+        {
+            // With updates off, the target is this builder's own version.
+            if (Enabled && !fetched && tag != Tools.Find()?.Version)
+            {
+                string zip = await DownloadLatest(w, Asset, token, w.DownloadProgress);
+                // A folder of its own, never over the running builder.
+                string builder = await Unpack(zip, Path.Combine(Path.GetDirectoryName(zip)!, "HarpiaBuilder-" + (tag ?? "latest")));
+                var start = new ProcessStartInfo(Path.Combine(builder, "HarpiaBuilder.exe"))
+                    { UseShellExecute = false, WorkingDirectory = builder };
+                start.ArgumentList.Add("--update");
+                start.ArgumentList.Add(folder);
+                if (tag != null)
+                {
+                    start.ArgumentList.Add("--tag");
+                    start.ArgumentList.Add(tag);
+                }
+                start.ArgumentList.Add("--fetched");
+                Process.Start(start);
+                Application.Current.Shutdown();
+                return;
+            }
+
+            var tools = Tools.Find();
+            if (tools == null) w.ShowProblem(Ui.L("The build tools are not in Harpia's folder."), true);
+            else w.UpdateBuild(tools, folder);
+        }
+        catch (Exception error)
+        {
+            w.DownloadFailed(error.Message);
+        }
+    }
+
+    /// <summary>Downloads the newest release's asset of that name into the update folder.</summary>
+    static async Task<string> DownloadLatest(MainWindow w, string name, CancellationToken token,
+        Action<double>? progress = null)
+    {
         using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("HarpiaBuilder");
         w.Note("Asking GitHub for the latest release");
@@ -113,27 +169,22 @@ static partial class Updater
         using (var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token)))
             foreach (var entry in doc.RootElement.GetProperty("assets").EnumerateArray())
             {
-                if (entry.GetProperty("name").GetString() == SetupAsset)
+                if (entry.GetProperty("name").GetString() == name)
                 {
                     url = entry.GetProperty("browser_download_url").GetString();
                     apiUrl = entry.GetProperty("url").GetString();
                     size = entry.GetProperty("size").GetInt64();
                 }
             }
-        if (url == null) throw new InvalidOperationException("The latest release has no " + SetupAsset + ".");
+        if (url == null) throw new InvalidOperationException("The latest release has no " + name + ".");
 
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                   "HarpiaBuilder", "update");
         Directory.CreateDirectory(dir);
-        string exe = Path.Combine(dir, SetupAsset);
+        string path = Path.Combine(dir, name);
         w.Note("Downloading the new Harpia Builder");
-        await DownloadWithRetries(w, http, url, apiUrl, exe, size, token);
-
-        // Start the setup only once it exists.
-        var start = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = dir };
-        foreach (var argument in args) start.ArgumentList.Add(argument);
-        Process.Start(start);
-        Application.Current.Shutdown();
+        await DownloadWithRetries(w, http, url, apiUrl, path, size, token, progress);
+        return path;
     }
 
     /// <summary>
@@ -211,7 +262,7 @@ static partial class Updater
             (last as HttpRequestException)?.StatusCode);
     }
 
-    static async Task DownloadOnce(HttpClient http, string url, string path, long size,
+    internal static async Task DownloadOnce(HttpClient http, string url, string path, long size,
         CancellationToken token, Action<double>? progress, bool apiAsset)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, url);

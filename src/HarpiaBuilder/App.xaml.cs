@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace HarpiaBuilder;
+
+public partial class App : Application
+{
+}
