@@ -104,7 +104,8 @@ internal static class Finder
                 return;
             }
             shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", throwOnError: true)!)!;
-            dynamic made = link = ((dynamic)shell).CreateShortcut(path);
+            link = ((dynamic)shell).CreateShortcut(path);
+            dynamic made = link;
             made.TargetPath = Environment.ProcessPath!;
             made.Arguments = $"--launch \"{folder}\"";
             made.WorkingDirectory = folder;
