@@ -135,10 +135,8 @@ internal static class NvidiaDlss
             File.Delete(Path.Combine(target, name));
     }
 
-    // The game's program is in bin when the build put it there (as
-    // MainWindow.GameExe).
-    private static string Target(string folder)
-        => File.Exists(Path.Combine(folder, "bin", "harpia.exe")) ? Path.Combine(folder, "bin") : folder;
+    // Next to the game's program, in bin when the build put it there.
+    private static string Target(string folder) => Path.GetDirectoryName(MainWindow.GameExe(folder))!;
 
     // The package's layout is not fixed: a file is found by its name, the
     // release build (shortest path, bin/x64/ before bin/x64/development/)
