@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
@@ -104,6 +105,11 @@ public sealed class RunnerTests : IDisposable
         Assert.Contains("blocker", failure);
         Assert.Equal(failure, lines[^1]);
         Assert.DoesNotContain(lines, l => l.StartsWith("@@done"));
+
+        // A driver that dies without a word on stderr has still failed.
+        var (_, killed) = await Run(["--nup", Nup(200), "--out", Game, "--work", Work],
+            (_, line) => { if (line.StartsWith("@@file ")) foreach (var p in Process.GetProcessesByName("harpia-build")) p.Kill(); });
+        Assert.NotNull(killed);
     }
 
     [Fact]
