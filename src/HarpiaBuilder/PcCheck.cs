@@ -37,41 +37,36 @@ internal static class PcCheck
     {
         var items = new List<Item>();
 
-        var wmi = Task.Run(() => Wmi(workFolder), token);
-        var (cpu, cores, gpuName, driver, diskKind, gpus) = await wmi;
+        var (cpu, cores, gpuName, driver, diskKind, gpus) = await Task.Run(() => Wmi(workFolder), token);
         int threads = Environment.ProcessorCount;
         items.Add(new Item(Ui.L("Processor"), $"{cpu} · {(cores > 0 ? cores.ToString() : Ui.L("unknown"))} {Ui.L("cores")} · {threads} threads",
-            threads >= 4 ? true : false));
+            threads >= 4));
 
-        var score = await Task.Run(() => CpuScore(token), token);
-        double single = score.single, multi = score.multi;
+        var (single, multi) = await Task.Run(() => CpuScore(token), token);
         items.Add(new Item(Ui.L("CPU speed"),
             Ui.F("{0:0} single · {1:0} all threads (points)", single, multi), null));
 
         var (total, free) = Memory();
         items.Add(new Item(Ui.L("Memory"), Ui.F("{0:0.0} GB total · {1:0.0} GB free", total / 1073741824.0, free / 1073741824.0),
-            total >= 12L << 30 ? true : false));
+            total >= 12L << 30));
 
         string root = Path.GetPathRoot(Path.GetFullPath(workFolder)) ?? workFolder;
         long diskFree = -1;
         try { diskFree = new DriveInfo(root).AvailableFreeSpace; } catch { }
-        var drive = await Task.Run(() => DiskSpeed(workFolder, token), token);
-        double writeMBs = drive.write, readMBs = drive.read, randKBs = drive.random;
+        var (writeMBs, readMBs, randomReads) = await Task.Run(() => DiskSpeed(workFolder, token), token);
         items.Add(new Item(Ui.L("Build drive"), Ui.F("{0} · {1} · {2} GB free (needs 60)", root.TrimEnd('\\'), diskKind, diskFree >= 0 ? (diskFree >> 30).ToString() : "?"),
             diskFree >= 0 ? diskFree >= NeededWorkBytes : null));
         items.Add(new Item(Ui.L("Drive speed"),
-            writeMBs > 0 ? Ui.F("write {0:0} MB/s · read {1:0} MB/s · {2:0} random reads/s", writeMBs, readMBs, randKBs) : Ui.L("unknown"),
+            writeMBs > 0 ? Ui.F("write {0:0} MB/s · read {1:0} MB/s · {2:0} random reads/s", writeMBs, readMBs, randomReads) : Ui.L("unknown"),
             writeMBs > 0 ? writeMBs >= 100 : null));
 
-        var v = Vulkan();
-        bool? mesh = v.mesh13, ms = v.meshShader;
-        string? vkDevice = v.device;
-        if (System.Linq.Enumerable.FirstOrDefault(gpus, g => vkDevice != null && g.name.Equals(vkDevice, StringComparison.OrdinalIgnoreCase)) is { name: not null } hit)
+        var (vulkan13, meshShader, vkDevice) = Vulkan();
+        if (gpus.FirstOrDefault(g => vkDevice != null && g.name.Equals(vkDevice, StringComparison.OrdinalIgnoreCase)) is { name: not null } hit)
             driver = hit.driver;
         items.Add(new Item(Ui.L("Graphics card"), $"{vkDevice ?? gpuName} · {Ui.L("driver")} {driver}", null));
         items.Add(new Item("Vulkan 1.3 / mesh shaders",
-            mesh is not null ? ((mesh.Value ? "✓" : "✗") + " Vulkan 1.3 · " + (ms!.Value ? "✓" : "✗") + " mesh shaders") : Ui.L("unknown"),
-            mesh is not null ? mesh.Value && ms!.Value : null));
+            vulkan13 is not null ? ((vulkan13.Value ? "✓" : "✗") + " Vulkan 1.3 · " + (meshShader!.Value ? "✓" : "✗") + " mesh shaders") : Ui.L("unknown"),
+            vulkan13 is not null ? vulkan13.Value && meshShader!.Value : null));
 
         var (toolOk, toolMessage) = tools is null
             ? (false, Ui.L("The build tools are not in Harpia's folder."))
@@ -84,18 +79,18 @@ internal static class PcCheck
 
         // Projected minutes at the two tunes, scaled off the reference machine (see the
         // constants above). Null when the CPU score could not be measured.
-        double? projMin = multi <= 0 ? null : RefAutoMinutes * RefMultiScore / multi;
-        double? projMax = multi <= 0 ? null : RefMaxMinutes * RefMultiScore / multi;
+        double? autoMinutes = multi <= 0 ? null : RefAutoMinutes * RefMultiScore / multi;
+        double? maxMinutes = multi <= 0 ? null : RefMaxMinutes * RefMultiScore / multi;
 
         bool? canBuild = items.Any(i => i.Ok is false && (i.Label == "Vulkan 1.3 / mesh shaders" || i.Label == Ui.L("Compiler and Windows SDK") || i.Label == Ui.L("Build drive") || i.Label == Ui.L("Memory"))) ? false
-            : items.Any(i => i.Ok is false) || diskKind.Contains("HDD") || recJobs < 4 ? (bool?)null
+            : items.Any(i => i.Ok is false) || diskKind.Contains("HDD") || recJobs < 4 ? null
             : true;
         string verdict = canBuild == false ? Ui.L("Won't work on this PC: fix the item marked ✗ first.")
             : canBuild == null ? Ui.L("Will compile, but slowly.")
             : Ui.L("Compiles fine on this PC.");
-        if (projMin is { } a && projMax is { } s) verdict += " " + Ui.F("Automatic: about {0:0} min · Maximum: about {1:0} min.", a, s);
+        if (autoMinutes is { } auto && maxMinutes is { } max) verdict += " " + Ui.F("Automatic: about {0:0} min · Maximum: about {1:0} min.", auto, max);
 
-        return new Report(items, verdict, canBuild, recJobs, projMin, projMax, vkDevice ?? gpuName);
+        return new Report(items, verdict, canBuild, recJobs, autoMinutes, maxMinutes, vkDevice ?? gpuName);
     }
 
     // CPU score: a ~1.5s run of a shift-xor-multiply loop per thread, counted against the clock.
@@ -189,10 +184,10 @@ internal static class PcCheck
         catch { return (cpu?.Trim() ?? Ui.L("unknown"), 0, Ui.L("unknown"), Ui.L("unknown"), Ui.L("unknown"), gpus); }
     }
 
-    // Returns (mesh13, meshShader, device) for a discrete GPU if there is one, else for the
+    // Returns (vulkan13, meshShader, device) for a discrete GPU if there is one, else for the
     // first device: Vulkan 1.3 from the device's API version and mesh shaders from the
     // VK_EXT_mesh_shader device extension.
-    static (bool? mesh13, bool? meshShader, string? device) Vulkan()
+    static (bool? vulkan13, bool? meshShader, string? device) Vulkan()
     {
         nint inst = 0;
         var app = new AppInfo { sType = 0, apiVersion = 4206592 /* VK_API_VERSION_1_3 */ };
