@@ -40,7 +40,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, StepRow> rows = new();
     // A build needs 60 GB free on the game's drive; the page says so
     // before one starts.
-    private const long NeededBytes = 64424509440;
+    private const long NeededBytes = 60L << 30;
     private Runner? runner;
     private string? current;
     private string? chosenNup;
@@ -698,9 +698,9 @@ public partial class MainWindow : Window
                     NvidiaDlss.Remove(dlssFolder);
                     DlssDone(Ui.L("DLSS removed. The game works as before, without DLSS."));
                 }
-                catch (Exception exx)
+                catch (Exception ex)
                 {
-                    DlssDone(Ui.F("DLSS could not be removed ({0}). Close the game and try again.", exx.Message));
+                    DlssDone(Ui.F("DLSS could not be removed ({0}). Close the game and try again.", ex.Message));
                 }
                 break;
             case DlssStep.Done:
@@ -721,14 +721,13 @@ public partial class MainWindow : Window
         {
             DlssBar.Value = f;
             DlssStatus.Text = Ui.F("Downloading NVIDIA's package… {0:0} of {1} MB",
-                f * 276016170 / 1048576.0, 263L);
+                f * NvidiaDlss.Size / 1048576.0, 263L);
         });
         try
         {
             await NvidiaDlss.Fetch(progress, dlssCancel.Token);
             DlssStatus.Text = Ui.L("Checking the package…");
-            string list = await Task.Run(NvidiaDlss.LicenceText);
-            DlssLicence.Text = list;
+            DlssLicence.Text = await Task.Run(NvidiaDlss.LicenceText);
             dlssStep = DlssStep.Licence;
             DlssBar.Visibility = Visibility.Collapsed;
             DlssLicenceBox.Visibility = DlssAccept.Visibility = Visibility.Visible;
@@ -1083,7 +1082,7 @@ public partial class MainWindow : Window
     // The page's language (Strings.cs): defaults to Portuguese or English
     // from the computer's regional settings, and remembers the choice.
     private static Language UiLang => Ui.Pt ? Strings.Default() : Strings.English;
-    private string T(UiKey s) => s < (UiKey)UiLang.Text.Length ? UiLang.Text[(int)s] : Strings.All[0].Text[(int)s];
+    private string T(UiKey s) => s < (UiKey)UiLang.Text.Length ? UiLang.Text[(int)s] : Strings.English.Text[(int)s];
 
     private void LanguageChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -1156,15 +1155,15 @@ public partial class MainWindow : Window
             ShowProblem(Ui.L("The build tools are not in Harpia's folder."), true);
             return;
         }
-        var a = new List<string>();
+        var args = new List<string>();
         if (romfs != null && exefs != null)
-            a.AddRange(new[] { "--romfs", romfs, "--exefs", exefs });
+            args.AddRange(new[] { "--romfs", romfs, "--exefs", exefs });
         else if (chosenNup != null)
-            a.AddRange(new[] { "--nup", chosenNup });
+            args.AddRange(new[] { "--nup", chosenNup });
         else
             return;
-        a.AddRange(new[] { "--out", OutPath.Text, "--language", lang.Code });
-        Run(tools, a);
+        args.AddRange(new[] { "--out", OutPath.Text, "--language", lang.Code });
+        Run(tools, args);
     }
 
     // ---- The build itself --------------------------------------------

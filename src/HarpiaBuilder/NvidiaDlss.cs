@@ -16,7 +16,7 @@ internal static class NvidiaDlss
     private const string Release = "https://api.github.com/repos/NVIDIA-RTX/Streamline/releases/tags/v2.14.16";
     // The release's Windows SDK zip; its size is pinned, its SHA-256 is the
     // one GitHub publishes for that asset.
-    private const long Size = 276016170;
+    internal const long Size = 276016170;
 
     // What the game loads under Vulkan (Streamline's runtime, then NVIDIA's
     // DLSS, Frame Generation and Reflex), and the two licence files that
