@@ -26,9 +26,9 @@ internal static class Ui
 	public static void Use(Language language)
 	{
 		Pt = language.Code.StartsWith("pt");
-		foreach ((WeakReference<DependencyObject> object_, DependencyProperty property, string en) in Tracked)
+		foreach ((WeakReference<DependencyObject> reference, DependencyProperty property, string en) in Tracked)
 		{
-			if (object_.TryGetTarget(out DependencyObject? on)) on.SetValue(property, L(en));
+			if (reference.TryGetTarget(out DependencyObject? on)) on.SetValue(property, L(en));
 		}
 	}
 

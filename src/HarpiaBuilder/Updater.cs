@@ -87,7 +87,7 @@ static partial class Updater
             try
             {
                 var marker = await http.GetStringAsync(
-                    "https://github.com/example-owner/HarpiaBr/releases/latest/download/harpia-setup.txt");
+                    "https://github.com/example-owner/HarpiaBr/releases/latest/download/" + SetupList);
                 foreach (var line in marker.Split('\n'))
                     if (line.StartsWith("tag ")) return line[4..].Trim();
             }
