@@ -806,7 +806,10 @@ public partial class MainWindow : Window
     // The list of game files found or picked, each with its version chip.
     private void FillDumps()
     {
+        // The note on the folders in use stays above the rebuilt list.
+        var note = romfs != null && DumpList.Children.Count > 0 ? DumpList.Children[0] as TextBlock : null;
         DumpList.Children.Clear();
+        if (note != null) DumpList.Children.Add(note);
         if (dumps.Count == 0)
         {
             DumpList.Children.Add(new TextBlock
@@ -1388,7 +1391,7 @@ public partial class MainWindow : Window
         elapsed.Stop();
         runner = null;
         if (finished.Length > 0) { foreach (var r in rows.Values) r.Done(); SetProgress(1); ShowReady(); }
-        else if (failure == "cancelled") { SetStep(0); ShowPage(FilesPage); }
+        else if (failure == "cancelled") { updating = false; SetStep(0); ShowPage(FilesPage); Refresh(); }
         else
         {
             if (current != null && rows.TryGetValue(current, out var row)) row.Stopped();
@@ -1572,8 +1575,10 @@ public partial class MainWindow : Window
 
     private void Back(object sender, RoutedEventArgs e)
     {
+        updating = false;   // a stopped update is over: the page shows its mode again
         SetStep(0);
         ShowPage(FilesPage);
+        Refresh();
     }
 
     // Runs Setup again, which downloads and checks the build tools; without

@@ -169,7 +169,10 @@ internal static class PcCheck
             var psi = new ProcessStartInfo("powershell.exe", $"-NoProfile -NonInteractive -Command \"{ps.Replace("\"", "\\\"")}\"")
                 { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
             using var p = Process.Start(psi)!;
-            string json = p.StandardOutput.ReadToEnd(); p.WaitForExit(20000);
+            // Read while waiting, so that a stalled query ends at the limit and not never.
+            var output = p.StandardOutput.ReadToEndAsync();
+            if (!p.WaitForExit(20000)) p.Kill(entireProcessTree: true);
+            string json = output.Result;
             using var doc = JsonDocument.Parse(json);
             int cores = doc.RootElement.TryGetProperty("cores", out var cc) && cc.ValueKind == JsonValueKind.Number ? cc.GetInt32() : 0;
             string media = S("media"), bus = S("bus");

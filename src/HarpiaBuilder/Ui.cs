@@ -21,11 +21,23 @@ internal static class Ui
 
 	public static string F(string en, params object[] values) => string.Format(CultureInfo.CurrentCulture, L(en), values);
 
-	public static void Track(DependencyObject on, DependencyProperty property, string en) => Tracked.Add((new WeakReference<DependencyObject>(on), property, en));
+	// Past this many entries, those of freed labels are dropped; it grows with the live ones.
+	private static int pruneAt = 256;
+
+	public static void Track(DependencyObject on, DependencyProperty property, string en)
+	{
+		if (Tracked.Count >= pruneAt)
+		{
+			Tracked.RemoveAll(t => !t.Object.TryGetTarget(out _));
+			pruneAt = Math.Max(256, Tracked.Count * 2);
+		}
+		Tracked.Add((new WeakReference<DependencyObject>(on), property, en));
+	}
 
 	public static void Use(Language language)
 	{
 		Pt = language.Code.StartsWith("pt");
+		Tracked.RemoveAll(t => !t.Object.TryGetTarget(out _));
 		foreach ((WeakReference<DependencyObject> reference, DependencyProperty property, string en) in Tracked)
 		{
 			if (reference.TryGetTarget(out DependencyObject? on)) on.SetValue(property, L(en));
