@@ -21,7 +21,7 @@ internal static class Ui
 
 	public static string F(string en, params object[] values) => string.Format(CultureInfo.CurrentCulture, L(en), values);
 
-	// Past this many entries, those of freed labels are dropped; it grows with the live ones.
+	// The entries of freed labels are dropped each time the list doubles, so it grows only with the live ones.
 	private static int pruneAt = 256;
 
 	public static void Track(DependencyObject on, DependencyProperty property, string en)
@@ -37,7 +37,6 @@ internal static class Ui
 	public static void Use(Language language)
 	{
 		Pt = language.Code.StartsWith("pt");
-		Tracked.RemoveAll(t => !t.Object.TryGetTarget(out _));
 		foreach ((WeakReference<DependencyObject> reference, DependencyProperty property, string en) in Tracked)
 		{
 			if (reference.TryGetTarget(out DependencyObject? on)) on.SetValue(property, L(en));
